@@ -117,7 +117,6 @@ public class MainForm : Form
         using var dialog = new FolderBrowserDialog
         {
             Description = "XML/XLS/RDFが入っているフォルダを選択",
-            UseDescriptionForTitle = true
         };
 
         if (dialog.ShowDialog(this) != DialogResult.OK)

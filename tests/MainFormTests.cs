@@ -1,0 +1,227 @@
+using System.Diagnostics;
+using System.IO.Compression;
+
+namespace XmlXlsRdfViewer.Tests;
+
+public class MainFormTests
+{
+    internal const string Xsl = @"<?xml version=""1.0"" encoding=""utf-8""?>
+<xsl:stylesheet version=""1.0"" xmlns:xsl=""http://www.w3.org/1999/XSL/Transform"">
+  <xsl:output method=""html"" encoding=""utf-8""/>
+  <xsl:template match=""/"">
+    <html><head><title>t</title></head><body><h1>様式: <xsl:value-of select=""doc/title""/></h1><p><a href=""other.xml"">other.xml</a></p></body></html>
+  </xsl:template>
+</xsl:stylesheet>";
+
+    /// <summary>Writes name.xml that names name.xsl as its stylesheet, and the stylesheet.</summary>
+    internal static string WriteStyled(string folder, string name, string title)
+    {
+        File.WriteAllText(Path.Combine(folder, name + ".xsl"), Xsl);
+        var xml = Path.Combine(folder, name + ".xml");
+        File.WriteAllText(xml, $"<?xml version=\"1.0\"?><?xml-stylesheet type=\"text/xsl\" href=\"{name}.xsl\"?><doc><title>{title}</title></doc>");
+        return xml;
+    }
+
+    internal static string WritePlain(string folder, string name)
+    {
+        var xml = Path.Combine(folder, name + ".xml");
+        File.WriteAllText(xml, "<rec><name>山田</name><file>x.xml</file></rec>");
+        return xml;
+    }
+
+    [Fact]
+    public void StartWithoutArgumentLoadsStyledXmlOfCurrentFolderElseSaysNothingLoaded()
+    {
+        var previous = Environment.CurrentDirectory;
+        try
+        {
+            var folder = Ui.NewFolder();
+            WritePlain(folder, "a");
+            WriteStyled(folder, "b", "開始");
+            Environment.CurrentDirectory = folder;
+            Ui.Run(null, async ui =>
+            {
+                await ui.UntilPageShows("様式: 開始");
+                Assert.Equal("読み込み: b.xml", ui.Status);
+                Assert.Equal("XML/XLS/RDF Viewer - b.xml", ui.Form.Text);
+            });
+
+            Environment.CurrentDirectory = Ui.NewFolder();
+            Ui.Run(null, async ui =>
+            {
+                await Task.Delay(500);
+                Assert.StartsWith("未読み込み（", ui.Status);
+                Assert.False(Ui.Find<Button>(ui.Form, "exportPdfButton").Enabled);
+            });
+        }
+        finally
+        {
+            Environment.CurrentDirectory = previous;
+        }
+    }
+
+    [Fact]
+    public void StyledXmlShowsStylesheetHtmlAndBrokenStylesheetShowsFailurePage()
+    {
+        var folder = Ui.NewFolder();
+        var xml = WriteStyled(folder, "x", "テスト文書");
+        Ui.Run(xml, async ui =>
+        {
+            await ui.UntilPageShows("様式: テスト文書");
+            Assert.Equal("XML/XLS/RDF Viewer - x.xml", ui.Form.Text);
+        });
+
+        File.WriteAllText(Path.Combine(folder, "x.xsl"), "<xsl:stylesheet version=\"1.0\" xmlns:xsl=\"http://www.w3.org/1999/XSL/Transform\"><xsl:template match=\"/\"><xsl:bogus/></xsl:template>");
+        Ui.Run(xml, ui => ui.UntilPageShows("変換に失敗しました。"));
+    }
+
+    [Fact]
+    public void XmlWithoutStylesheetShowsItemValueTable()
+    {
+        var xml = WritePlain(Ui.NewFolder(), "plain");
+        Ui.Run(xml, async ui =>
+        {
+            await ui.UntilPageShows("スタイルシートなしXML（表表示）");
+            var text = await ui.PageText();
+            Assert.Contains("rec / name\t山田", text);
+            Assert.Contains("rec / file\tx.xml", text);
+        });
+    }
+
+    [Fact]
+    public void KouseiXmlShowsIndex()
+    {
+        var folder = Ui.NewFolder();
+        var xml = Path.Combine(folder, "kousei.xml");
+        File.WriteAllText(xml, "<構成情報><申請書属性情報><x>1</x></申請書属性情報><申請書属性情報/></構成情報>");
+        Ui.Run(xml, async ui =>
+        {
+            await ui.UntilPageShows("構成情報（目次）");
+            var text = await ui.PageText();
+            Assert.Contains("2 件", text);
+            Assert.Contains(folder, text);
+        });
+    }
+
+    [Fact]
+    public void ZipIsExtractedShownAndRemovedOnCloseOrSaysItHasNoXml()
+    {
+        var folder = Ui.NewFolder();
+        var zip = Path.Combine(folder, "set.zip");
+        using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
+        {
+            AddEntry(archive, "inner/x.xsl", Xsl);
+            AddEntry(archive, "inner/x.xml", "<?xml-stylesheet type=\"text/xsl\" href=\"x.xsl\"?><doc><title>圧縮</title></doc>");
+        }
+
+        string? extracted = null;
+        Ui.Run(zip, async ui =>
+        {
+            await ui.UntilPageShows("様式: 圧縮");
+            Assert.Equal("読み込み: x.xml（ZIP）", ui.Status);
+            extracted = Path.GetDirectoryName(Path.GetDirectoryName(Directory.GetFiles(Path.GetTempPath(), "x.xml", SearchOption.AllDirectories)
+                .Single(p => p.Contains("XmlXlsRdfViewer_"))));
+            Assert.True(Directory.Exists(extracted));
+        });
+        Assert.False(Directory.Exists(extracted));
+
+        var empty = Path.Combine(folder, "empty.zip");
+        using (var archive = ZipFile.Open(empty, ZipArchiveMode.Create))
+        {
+            archive.CreateEntry("readme.txt");
+        }
+
+        Ui.Run(empty, async ui =>
+        {
+            await ui.Until(() => ui.MessageBoxes.Count > 0, "message box");
+            Assert.Equal("ZIP内にXMLが見つかりませんでした", ui.Status);
+        });
+    }
+
+    [Fact]
+    public void FolderShowsItsPreferredXmlOrSaysItHasNone()
+    {
+        var folder = Ui.NewFolder();
+        WritePlain(folder, "a");
+        WriteStyled(folder, "b", "フォルダ");
+        Ui.Run(folder, async ui =>
+        {
+            await ui.UntilPageShows("様式: フォルダ");
+            Assert.Equal("読み込み: b.xml", ui.Status);
+        });
+
+        Ui.Run(Ui.NewFolder(), async ui =>
+        {
+            await ui.Until(() => ui.MessageBoxes.Count > 0, "message box");
+            Assert.Equal("フォルダ内に .xml が見つかりませんでした。", ui.Status);
+        });
+    }
+
+    [Fact]
+    public void LinkClickOpensNewTabAndTabsSwitchTitleAndStatus()
+    {
+        var folder = Ui.NewFolder();
+        var xml = WriteStyled(folder, "x", "リンク元");
+        WritePlain(folder, "other");
+        Ui.Run(xml, async ui =>
+        {
+            await ui.UntilPageShows("様式: リンク元");
+            _ = await ui.Tabs.SelectedTab!.Controls.OfType<Microsoft.Web.WebView2.WinForms.WebView2>().Single()
+                .CoreWebView2.ExecuteScriptAsync("document.querySelector('a').click()");
+            await ui.Until(() => ui.Tabs.TabCount == 2, "second tab");
+            Assert.Equal("other.xml", ui.Tabs.SelectedTab!.Text);
+            await ui.UntilPageShows("rec / name");
+            Assert.Equal("XML/XLS/RDF Viewer - other.xml", ui.Form.Text);
+            Assert.Equal("読み込み: other.xml", ui.Status);
+
+            ui.Tabs.SelectedIndex = 0;
+            Assert.Equal("XML/XLS/RDF Viewer - x.xml", ui.Form.Text);
+            Assert.Equal("読み込み: x.xml", ui.Status);
+        });
+    }
+
+    [Fact]
+    public void PdfExportWritesChosenPageSizeOrTheAutoOne()
+    {
+        var folder = Ui.NewFolder();
+        var xml = WriteStyled(folder, "x", "印刷");
+        Ui.Run(xml, async ui =>
+        {
+            await ui.UntilPageShows("様式: 印刷");
+            var exportButton = Ui.Find<Button>(ui.Form, "exportPdfButton");
+            foreach (var (size, orientation, name) in new[] { (2, 2, "a3.pdf"), (0, 0, "auto.pdf") })
+            {
+                ui.OnPdfDialog = dialog =>
+                {
+                    Assert.Equal(folder, Ui.Find<TextBox>(dialog, "folderTextBox").Text);
+                    Assert.Equal("x.pdf", Ui.Find<TextBox>(dialog, "fileNameTextBox").Text);
+                    Ui.Find<TextBox>(dialog, "fileNameTextBox").Text = name;
+                    Ui.Find<ComboBox>(dialog, "pageSizeComboBox").SelectedIndex = size;
+                    Ui.Find<ComboBox>(dialog, "orientationComboBox").SelectedIndex = orientation;
+                    Ui.Find<Button>(dialog, "exportButton").PerformClick();
+                };
+                var boxes = ui.MessageBoxes.Count;
+                exportButton.PerformClick();
+                await ui.Until(() => ui.MessageBoxes.Count > boxes && exportButton.Enabled, "PDF written");
+            }
+        });
+
+        // A3 landscape, and the auto rule's pick for an 800px wide page: B5 landscape.
+        Assert.Contains("1190.55 x 841.89 pts", PdfInfo(Path.Combine(folder, "a3.pdf")));
+        Assert.Contains("728.5 x 515.9", PdfInfo(Path.Combine(folder, "auto.pdf")));
+    }
+
+    internal static void AddEntry(ZipArchive archive, string name, string text)
+    {
+        using var writer = new StreamWriter(archive.CreateEntry(name).Open());
+        writer.Write(text);
+    }
+
+    private static string PdfInfo(string pdf)
+    {
+        using var process = Process.Start(new ProcessStartInfo("pdfinfo", "\"" + pdf + "\"") { RedirectStandardOutput = true, UseShellExecute = false })!;
+        var output = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        return output;
+    }
+}

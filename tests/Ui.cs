@@ -1,0 +1,112 @@
+using System.Runtime.ExceptionServices;
+using Microsoft.Web.WebView2.WinForms;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace XmlXlsRdfViewer.Tests;
+
+/// <summary>
+/// Runs a MainForm as Program does, on a UI thread of its own, and drives it from the test.
+/// </summary>
+internal sealed class Ui
+{
+    public MainForm Form { get; private set; } = null!;
+
+    /// <summary>Captions of the message boxes shown so far; each is closed as soon as it is seen.</summary>
+    public List<string> MessageBoxes { get; } = new();
+
+    /// <summary>Called once for each PdfExportDialog that opens.</summary>
+    public Action<Form>? OnPdfDialog { get; set; }
+
+    public static string NewFolder()
+    {
+        return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "xmlviewer-test-" + Guid.NewGuid().ToString("N"))).FullName;
+    }
+
+    public static void Run(string? initialPath, Func<Ui, Task> body)
+    {
+        var ui = new Ui();
+        Exception? error = null;
+        var thread = new Thread(() =>
+        {
+            using var form = new MainForm(initialPath);
+            ui.Form = form;
+            var seen = new HashSet<Form>();
+            var watcher = new System.Windows.Forms.Timer { Interval = 100 };
+            watcher.Tick += (_, _) =>
+            {
+                foreach (var other in Application.OpenForms.Cast<Form>().Where(f => f != form && seen.Add(f)).ToList())
+                {
+                    if (other is PdfExportDialog)
+                    {
+                        other.BeginInvoke(new Action(() => ui.OnPdfDialog?.Invoke(other)));
+                        continue;
+                    }
+
+                    ui.MessageBoxes.Add(other.Text);
+                    other.BeginInvoke(new Action(other.Close));
+                }
+            };
+            watcher.Start();
+            form.Shown += async (_, _) =>
+            {
+                try
+                {
+                    await body(ui);
+                }
+                catch (Exception ex)
+                {
+                    error = ex;
+                }
+
+                watcher.Dispose();
+                form.Close();
+            };
+            Application.Run(form);
+        });
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        thread.Join();
+        if (error != null)
+        {
+            ExceptionDispatchInfo.Capture(error).Throw();
+        }
+    }
+
+    public static T Find<T>(Control root, string name) where T : Control
+    {
+        return (T)root.Controls.Find(name, true).Single();
+    }
+
+    public string Status => Find<Label>(Form, "statusLabel").Text;
+
+    public TabControl Tabs => Find<TabControl>(Form, "tabs");
+
+    public static async Task Until(Func<Task<bool>> condition, string what)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(30);
+        while (!await condition())
+        {
+            if (DateTime.UtcNow > deadline)
+            {
+                throw new TimeoutException("Timed out waiting for: " + what);
+            }
+
+            await Task.Delay(100);
+        }
+    }
+
+    public Task Until(Func<bool> condition, string what) => Until(() => Task.FromResult(condition()), what);
+
+    /// <summary>The text that Chromium shows in the selected tab's preview.</summary>
+    public async Task<string> PageText()
+    {
+        var webView = Tabs.SelectedTab!.Controls.OfType<WebView2>().Single();
+        await webView.EnsureCoreWebView2Async();
+        var json = await webView.CoreWebView2.ExecuteScriptAsync("document.body ? document.body.innerText : ''");
+        return System.Text.Json.JsonSerializer.Deserialize<string>(json) ?? string.Empty;
+    }
+
+    /// <summary>Waits until the selected tab's preview contains the text.</summary>
+    public Task UntilPageShows(string text) => Until(async () => (await PageText()).Contains(text), "page text " + text);
+}
