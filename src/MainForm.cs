@@ -632,8 +632,6 @@ public class MainForm : Form
             DefaultBackgroundColor = Color.White
         };
         page.Controls.Add(webView);
-        tabs.TabPages.Add(page);
-        tabs.SelectedTab = page;
 
         var state = new XmlTabState
         {
@@ -641,6 +639,8 @@ public class MainForm : Form
             WebView = webView
         };
         _tabStates[page] = state;
+        tabs.TabPages.Add(page);
+        tabs.SelectedTab = page;
         await LoadAnyIntoStateAsync(state, path);
     }
 

@@ -67,7 +67,7 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2
     {
-        private static readonly Lazy<Task<IBrowser>> Browser = new(LaunchBrowserAsync);
+        private static readonly Lazy<Task<IBrowser>> Browser = new(() => Task.Run(LaunchBrowserAsync));
 
         private CoreWebView2(IPage page) => Page = page;
 

@@ -1,5 +1,7 @@
 using System.Diagnostics;
+using System.Globalization;
 using System.IO.Compression;
+using System.Text.RegularExpressions;
 
 namespace XmlXlsRdfViewer.Tests;
 
@@ -114,14 +116,14 @@ public class MainFormTests
             AddEntry(archive, "inner/x.xml", "<?xml-stylesheet type=\"text/xsl\" href=\"x.xsl\"?><doc><title>圧縮</title></doc>");
         }
 
+        var before = Directory.GetDirectories(Path.GetTempPath(), "XmlXlsRdfViewer_*");
         string? extracted = null;
         Ui.Run(zip, async ui =>
         {
             await ui.UntilPageShows("様式: 圧縮");
             Assert.Equal("読み込み: x.xml（ZIP）", ui.Status);
-            extracted = Path.GetDirectoryName(Path.GetDirectoryName(Directory.GetFiles(Path.GetTempPath(), "x.xml", SearchOption.AllDirectories)
-                .Single(p => p.Contains("XmlXlsRdfViewer_"))));
-            Assert.True(Directory.Exists(extracted));
+            extracted = Directory.GetDirectories(Path.GetTempPath(), "XmlXlsRdfViewer_*").Except(before).Single();
+            Assert.True(File.Exists(Path.Combine(extracted, "inner", "x.xml")));
         });
         Assert.False(Directory.Exists(extracted));
 
@@ -206,9 +208,38 @@ public class MainFormTests
             }
         });
 
-        // A3 landscape, and the auto rule's pick for an 800px wide page: B5 landscape.
-        Assert.Contains("1190.55 x 841.89 pts", PdfInfo(Path.Combine(folder, "a3.pdf")));
-        Assert.Contains("728.5 x 515.9", PdfInfo(Path.Combine(folder, "auto.pdf")));
+        // A3 landscape, and the auto rule's pick for an 800px wide page: B5 landscape (points, as Chromium rounds them).
+        AssertPageSize(Path.Combine(folder, "a3.pdf"), 16.5354 * 72, 11.6929 * 72);
+        AssertPageSize(Path.Combine(folder, "auto.pdf"), 10.1181 * 72, 7.1654 * 72);
+    }
+
+    [Fact]
+    public void PdfDialogRefusesEmptyFileNameAndMissingFolder()
+    {
+        var folder = Ui.NewFolder();
+        var xml = WriteStyled(folder, "x", "拒否");
+        var stillOpen = false;
+        Ui.Run(xml, async ui =>
+        {
+            await ui.UntilPageShows("様式: 拒否");
+            ui.OnPdfDialog = dialog =>
+            {
+                var fileName = Ui.Find<TextBox>(dialog, "fileNameTextBox");
+                fileName.Text = " ";
+                Ui.Find<Button>(dialog, "exportButton").PerformClick();
+                fileName.Text = "a.pdf";
+                Ui.Find<TextBox>(dialog, "folderTextBox").Text = Path.Combine(folder, "missing");
+                Ui.Find<Button>(dialog, "exportButton").PerformClick();
+                stillOpen = dialog.Visible;
+                Ui.Find<Button>(dialog, "cancelButton").PerformClick();
+            };
+            var exportButton = Ui.Find<Button>(ui.Form, "exportPdfButton");
+            exportButton.PerformClick();
+            await ui.Until(() => ui.MessageBoxes.Count == 2 && exportButton.Enabled, "two refusals");
+        });
+
+        Assert.True(stillOpen);
+        Assert.Empty(Directory.GetFiles(folder, "*.pdf", SearchOption.AllDirectories));
     }
 
     internal static void AddEntry(ZipArchive archive, string name, string text)
@@ -217,11 +248,11 @@ public class MainFormTests
         writer.Write(text);
     }
 
-    private static string PdfInfo(string pdf)
+    private static void AssertPageSize(string pdf, double width, double height)
     {
         using var process = Process.Start(new ProcessStartInfo("pdfinfo", "\"" + pdf + "\"") { RedirectStandardOutput = true, UseShellExecute = false })!;
-        var output = process.StandardOutput.ReadToEnd();
-        process.WaitForExit();
-        return output;
+        var size = Regex.Match(process.StandardOutput.ReadToEnd(), @"Page size:\s+([\d.]+) x ([\d.]+)");
+        Assert.InRange(double.Parse(size.Groups[1].Value, CultureInfo.InvariantCulture), width - 2, width + 2);
+        Assert.InRange(double.Parse(size.Groups[2].Value, CultureInfo.InvariantCulture), height - 2, height + 2);
     }
 }

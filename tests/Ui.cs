@@ -1,4 +1,3 @@
-using System.Runtime.ExceptionServices;
 using Microsoft.Web.WebView2.WinForms;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -23,13 +22,30 @@ internal sealed class Ui
         return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "xmlviewer-test-" + Guid.NewGuid().ToString("N"))).FullName;
     }
 
+    // Mono's WinForms posts every await continuation to the thread that first made a control,
+    // so all forms of the test run live on this one UI thread.
+    private static readonly Lazy<Control> Host = new(() =>
+    {
+        var ready = new TaskCompletionSource<Control>();
+        var thread = new Thread(() =>
+        {
+            var host = new Control();
+            _ = host.Handle;
+            ready.SetResult(host);
+            Application.Run();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        return ready.Task.Result;
+    });
+
     public static void Run(string? initialPath, Func<Ui, Task> body)
     {
         var ui = new Ui();
-        Exception? error = null;
-        var thread = new Thread(() =>
+        var done = new TaskCompletionSource<bool>();
+        Host.Value.BeginInvoke(new Action(() =>
         {
-            using var form = new MainForm(initialPath);
+            var form = new MainForm(initialPath);
             ui.Form = form;
             var seen = new HashSet<Form>();
             var watcher = new System.Windows.Forms.Timer { Interval = 100 };
@@ -50,6 +66,7 @@ internal sealed class Ui
             watcher.Start();
             form.Shown += async (_, _) =>
             {
+                Exception? error = null;
                 try
                 {
                     await body(ui);
@@ -61,15 +78,13 @@ internal sealed class Ui
 
                 watcher.Dispose();
                 form.Close();
+                _ = error == null ? done.TrySetResult(true) : done.TrySetException(error);
             };
-            Application.Run(form);
-        });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
-        if (error != null)
+            form.Show();
+        }));
+        if (!done.Task.Wait(TimeSpan.FromMinutes(2)))
         {
-            ExceptionDispatchInfo.Capture(error).Throw();
+            throw new TimeoutException("The form did not finish.");
         }
     }
 
