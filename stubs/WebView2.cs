@@ -115,8 +115,15 @@ namespace Microsoft.Web.WebView2.Core
                 "window.chrome = window.chrome || {}; window.chrome.webview = { postMessage: m => window.__webViewPostMessage(String(m)) };");
             await page.GoToAsync(new Uri(blank).AbsoluteUri);
 
+            // PuppeteerSharp may report one popup twice.
+            var popups = new HashSet<string>();
             page.Popup += (_, e) => ui.Post(_ =>
             {
+                if (!popups.Add(e.PopupPage.MainFrame.Id))
+                {
+                    return;
+                }
+
                 core.NewWindowRequested?.Invoke(core, new CoreWebView2NewWindowRequestedEventArgs { Uri = e.PopupPage.Url });
                 _ = e.PopupPage.CloseAsync();
             }, null);
@@ -264,6 +271,7 @@ namespace Microsoft.Web.WebView2.WinForms
         private async Task RenderAsync()
         {
             var page = CoreWebView2.Page;
+            await page.BringToFrontAsync(); // a page in the background makes no frames to capture
             await page.SetViewportAsync(new ViewPortOptions { Width = ViewportWidth, Height = 600 });
             var height = await page.EvaluateExpressionAsync<int>("document.documentElement.scrollHeight");
             await page.SetViewportAsync(new ViewPortOptions { Width = ViewportWidth, Height = Math.Min(Math.Max(height, 1), 16384) });

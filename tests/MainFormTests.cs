@@ -168,8 +168,7 @@ public class MainFormTests
         Ui.Run(xml, async ui =>
         {
             await ui.UntilPageShows("様式: リンク元");
-            _ = await ui.Tabs.SelectedTab!.Controls.OfType<Microsoft.Web.WebView2.WinForms.WebView2>().Single()
-                .CoreWebView2.ExecuteScriptAsync("document.querySelector('a').click()");
+            _ = await ui.RunScript("document.querySelector('a').click()");
             await ui.Until(() => ui.Tabs.TabCount == 2, "second tab");
             Assert.Equal("other.xml", ui.Tabs.SelectedTab!.Text);
             await ui.UntilPageShows("rec / name");
@@ -179,6 +178,17 @@ public class MainFormTests
             ui.Tabs.SelectedIndex = 0;
             Assert.Equal("XML/XLS/RDF Viewer - x.xml", ui.Form.Text);
             Assert.Equal("読み込み: x.xml", ui.Status);
+
+            // A window that the page opens, and a navigation that it starts to a folder, open new tabs too.
+            _ = await ui.RunScript("void window.open('other.xml')");
+            await ui.Until(() => ui.Tabs.TabCount == 3 && ui.Tabs.SelectedIndex == 2, "third tab");
+            WriteStyled(Directory.CreateDirectory(Path.Combine(folder, "sub")).FullName, "s", "下位");
+            ui.Tabs.SelectedIndex = 0;
+            _ = await ui.RunScript("location.href = 'sub/'");
+            await ui.Until(() => ui.Tabs.TabCount == 4, "fourth tab");
+            await ui.UntilPageShows("様式: 下位");
+            ui.Tabs.SelectedIndex = 0;
+            await ui.UntilPageShows("様式: リンク元");
         });
     }
 

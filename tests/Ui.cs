@@ -51,7 +51,7 @@ internal sealed class Ui
             var watcher = new System.Windows.Forms.Timer { Interval = 100 };
             watcher.Tick += (_, _) =>
             {
-                foreach (var other in Application.OpenForms.Cast<Form>().Where(f => f != form && seen.Add(f)).ToList())
+                foreach (var other in Application.OpenForms.Cast<Form>().Where(f => f != form && f.IsHandleCreated && f.Visible && seen.Add(f)).ToList())
                 {
                     if (other is PdfExportDialog)
                     {
@@ -113,12 +113,18 @@ internal sealed class Ui
 
     public Task Until(Func<bool> condition, string what) => Until(() => Task.FromResult(condition()), what);
 
-    /// <summary>The text that Chromium shows in the selected tab's preview.</summary>
-    public async Task<string> PageText()
+    /// <summary>Runs a script in the selected tab's preview and returns its result as JSON.</summary>
+    public async Task<string> RunScript(string script)
     {
         var webView = Tabs.SelectedTab!.Controls.OfType<WebView2>().Single();
         await webView.EnsureCoreWebView2Async();
-        var json = await webView.CoreWebView2.ExecuteScriptAsync("document.body ? document.body.innerText : ''");
+        return await webView.CoreWebView2.ExecuteScriptAsync(script);
+    }
+
+    /// <summary>The text that Chromium shows in the selected tab's preview.</summary>
+    public async Task<string> PageText()
+    {
+        var json = await RunScript("document.body ? document.body.innerText : ''");
         return System.Text.Json.JsonSerializer.Deserialize<string>(json) ?? string.Empty;
     }
 
