@@ -46,7 +46,7 @@ internal sealed class PdfExportDialog : Form
         layout.SetColumnSpan(buttons, 3);
 
         Text = "PDF出力";
-        ClientSize = new Size(560, 230);
+        ClientSize = new Size(560, 150);
         FormBorderStyle = FormBorderStyle.FixedDialog;
         MaximizeBox = false;
         MinimizeBox = false;
