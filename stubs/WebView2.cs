@@ -91,7 +91,10 @@ namespace Microsoft.Web.WebView2.Core
                     "--disable-sync", "--no-first-run", "--disable-quic"
                 }
             });
-            AppDomain.CurrentDomain.ProcessExit += (_, _) => browser.CloseAsync().Wait(TimeSpan.FromSeconds(10));
+            // Closed with the program, or with the domain it was loaded into (as test runners do).
+            EventHandler close = (_, _) => browser.CloseAsync().Wait(TimeSpan.FromSeconds(10));
+            AppDomain.CurrentDomain.ProcessExit += close;
+            AppDomain.CurrentDomain.DomainUnload += close;
             return browser;
         }
 
