@@ -69,6 +69,9 @@ namespace Microsoft.Web.WebView2.Core
     {
         private static readonly Lazy<Task<IBrowser>> Browser = new(() => Task.Run(LaunchBrowserAsync));
 
+        // Each page opens this file:// document first, so that the <base href="file:///..."> of its content may load local files.
+        private static readonly string BlankPage = Path.Combine(Path.GetTempPath(), "webview2-stand-in-blank.html");
+
         private CoreWebView2(IPage page) => Page = page;
 
         internal IPage Page { get; }
@@ -81,6 +84,7 @@ namespace Microsoft.Web.WebView2.Core
 
         private static async Task<IBrowser> LaunchBrowserAsync()
         {
+            File.WriteAllText(BlankPage, "<!doctype html><html><body></body></html>");
             var browser = await Puppeteer.LaunchAsync(new LaunchOptions
             {
                 ExecutablePath = "/usr/bin/chromium",
@@ -105,10 +109,6 @@ namespace Microsoft.Web.WebView2.Core
             var core = new CoreWebView2(await browser.NewPageAsync());
             var page = core.Page;
 
-            // A file:// document first, so that the <base href="file:///..."> of the content may load local files.
-            var blank = Path.Combine(Path.GetTempPath(), "webview2-stand-in-blank.html");
-            File.WriteAllText(blank, "<!doctype html><html><body></body></html>");
-
             await page.ExposeFunctionAsync("__webViewPostMessage", (string message) =>
             {
                 ui.Post(_ => core.WebMessageReceived?.Invoke(core, new CoreWebView2WebMessageReceivedEventArgs(message)), null);
@@ -116,7 +116,7 @@ namespace Microsoft.Web.WebView2.Core
             });
             await page.EvaluateExpressionOnNewDocumentAsync(
                 "window.chrome = window.chrome || {}; window.chrome.webview = { postMessage: m => window.__webViewPostMessage(String(m)) };");
-            await page.GoToAsync(new Uri(blank).AbsoluteUri);
+            await page.GoToAsync(new Uri(BlankPage).AbsoluteUri);
 
             // PuppeteerSharp may report one popup twice.
             var popups = new HashSet<string>();
