@@ -207,7 +207,15 @@ public class MainForm : Form
         var xsl = LayoutHelpers.TryFindStylesheetPath(xmlPath, xmlFolder!);
         if (xsl == null)
         {
-            var noXsl = BuildXmlTableHtml(xmlPath);
+            string noXsl;
+            try
+            {
+                noXsl = BuildXmlTableHtml(xmlPath);
+            }
+            catch (Exception ex)
+            {
+                noXsl = "<html><body><pre>XMLの読み込みに失敗しました。\n\n" + WebUtility.HtmlEncode(ex.ToString()) + "</pre></body></html>";
+            }
             noXsl = EnsureBaseHref(noXsl, xmlFolder);
             noXsl = InjectInternalLinkClickHandler(noXsl);
             state.XmlHtml = noXsl;

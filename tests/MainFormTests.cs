@@ -78,7 +78,7 @@ public class MainFormTests
     }
 
     [Fact]
-    public void XmlWithoutStylesheetShowsItemValueTable()
+    public void XmlWithoutStylesheetShowsItemValueTableOrFailurePageWhenMalformed()
     {
         var xml = WritePlain(Ui.NewFolder(), "plain");
         Ui.Run(xml, async ui =>
@@ -88,6 +88,9 @@ public class MainFormTests
             Assert.Contains("rec / name\t山田", text);
             Assert.Contains("rec / file\tx.xml", text);
         });
+
+        File.WriteAllText(xml, "<rec><name>山田</name>");
+        Ui.Run(xml, ui => ui.UntilPageShows("XMLの読み込みに失敗しました。"));
     }
 
     [Fact]
