@@ -1005,7 +1005,7 @@ public class MainForm : Form
                 (Name: "Legal", Portrait: 8.5, Landscape: 14.0)
             };
 
-            var best = (Scale: 0.0, Page: 0.0, Height: 0.0, Land: false);
+            var best = (Scale: 0.0, Width: 0.0, Height: 0.0, Land: false);
             var bestArea = double.MaxValue;
             foreach (var c in candidates)
             {
@@ -1036,7 +1036,7 @@ public class MainForm : Form
 
             // Apply chosen page size (stored in inches)
             settings.ScaleFactor = best.Scale;
-            settings.PageWidth = best.Page;
+            settings.PageWidth = best.Width;
             settings.PageHeight = best.Height;
             settings.Orientation = best.Land ? CoreWebView2PrintOrientation.Landscape : CoreWebView2PrintOrientation.Portrait;
 
@@ -1081,15 +1081,15 @@ public class MainForm : Form
             if (options.Orientation == PdfOrientationOption.Auto && page != null)
             {
                 var portraitPage = GetPageSizeInches(options.PageSize);
-                var contentMaxPortrait = Math.Max(1, portraitPage.Item1 - 0.8);
-                var contentMaxLandscape = Math.Max(1, portraitPage.Item2 - 0.8);
+                var contentMaxPortrait = Math.Max(1, portraitPage.Width - 0.8);
+                var contentMaxLandscape = Math.Max(1, portraitPage.Height - 0.8);
                 var portraitScale = Math.Min(1.0, contentMaxPortrait / widthInInches);
                 var landscapeScale = Math.Min(1.0, contentMaxLandscape / widthInInches);
                 useLandscape = landscapeScale > portraitScale;
             }
 
-            var width = pageSize.Item1;
-            var height = pageSize.Item2;
+            var width = pageSize.Width;
+            var height = pageSize.Height;
             var contentMax = Math.Max(1, (useLandscape ? height : width) - 0.8);
             var rawScale = Math.Min(1.0, contentMax / widthInInches);
             rawScale = Math.Max(0.1, rawScale);
