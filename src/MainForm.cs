@@ -1142,16 +1142,13 @@ public class MainForm : Form
 
     private async Task<Microsoft.Web.WebView2.WinForms.WebView2> GetPdfWebViewAsync()
     {
-        if (_pdfWebView
-            != null)
+        if (_pdfWebView != null)
         {
-            return _pdfWebView
-            ;
+            return _pdfWebView;
         }
 
         // Hidden printing surface: not added to any tab, and separate from the visible preview control.
-        _pdfWebView
-= new Microsoft.Web.WebView2.WinForms.WebView2
+        _pdfWebView = new Microsoft.Web.WebView2.WinForms.WebView2
         {
             Visible = false,
             Size = new System.Drawing.Size(1, 1),
@@ -1159,12 +1156,9 @@ public class MainForm : Form
             DefaultBackgroundColor = Color.White,
         };
 
-        this.Controls.Add(_pdfWebView
-        );
-        await _pdfWebView
-           .EnsureCoreWebView2Async();
-        return _pdfWebView
-;
+        this.Controls.Add(_pdfWebView);
+        await _pdfWebView.EnsureCoreWebView2Async();
+        return _pdfWebView;
     }
 
     private static string HtmlFromText(string text)
