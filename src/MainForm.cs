@@ -387,14 +387,14 @@ public class MainForm : Form
         var teishutsu = Child(doc, "");
         var hozon = Child(doc, "");
 
-        var apps = new List<(string? Name, string? Format, string? Part, string? File)>();
+        var apps = new List<(string? Form, string? Version, string? Name, string? File)>();
         foreach (var app in Desc(doc, "申請書属性情報"))
         {
-            var ver = Child(app, "");
-            var fmt = Child(app, "");
-            var part = Child(app, "");
+            var form = Child(app, "");
+            var version = Child(app, "");
+            var name = Child(app, "");
             var file = Child(app, "");
-            apps.Add((ver, fmt, part, file));
+            apps.Add((form, version, name, file));
         }
 
         var sb = new StringBuilder();
@@ -449,9 +449,9 @@ public class MainForm : Form
             sb.AppendLine("<thead><tr><th style=\"width:40%\">名称</th><th style=\"width:20%\">様式</th><th>ファイル</th></tr></thead><tbody>");
             foreach (var a in apps)
             {
-                var ver = string.IsNullOrWhiteSpace(a.Name) ? "" : a.Name + (string.IsNullOrWhiteSpace(a.Format) ? "" : " (v" + a.Format + ")");
+                var formVersion = string.IsNullOrWhiteSpace(a.Form) ? "" : a.Form + (string.IsNullOrWhiteSpace(a.Version) ? "" : " (v" + a.Version + ")");
                 var fileLink = string.IsNullOrWhiteSpace(a.File) ? "<span class=\"muted\">(不明)</span>" : $"<a href=\"{H(a.File)}\">{H(a.File)}</a>";
-                sb.AppendLine($"<tr><td>{H(a.Part)}</td><td>{H(ver)}</td><td>{fileLink}</td></tr>");
+                sb.AppendLine($"<tr><td>{H(a.Name)}</td><td>{H(formVersion)}</td><td>{fileLink}</td></tr>");
             }
             sb.AppendLine("</tbody></table>");
         }
