@@ -820,12 +820,12 @@ public class MainForm : Form
             return html;
         }
 
-        if (html.Contains("codex_internal_link_handler", StringComparison.OrdinalIgnoreCase))
+        if (html.Contains("xmlxlsrdfviewer_internal_link_handler", StringComparison.OrdinalIgnoreCase))
         {
             return html;
         }
 
-        const string script = @"<script id=""codex_internal_link_handler"">
+        const string script = @"<script id=""xmlxlsrdfviewer_internal_link_handler"">
 (() => {
   const isInternalTarget = (href) => {
     if (!href) return false;
