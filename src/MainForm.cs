@@ -1453,6 +1453,4 @@ public class MainForm : Form
         return root.Descendants()
             .FirstOrDefault(e => e.Name.LocalName == localName)?.Value?.Trim();
     }
-
-    internal static string H2(string? s) => WebUtility.HtmlEncode(s ?? string.Empty);
 }
